@@ -1,0 +1,84 @@
+using System;
+using System.Threading;
+using System.Configuration;
+using System.Net.NetworkInformation;
+using Renrilin.Properties;
+
+namespace Renrilin.Utilities
+{
+    class GeneralUtils
+    {
+        /*
+         * Time Bomb
+         */
+        private static Timer timeBombTimer;
+
+        public static void StartTimeBomb(int seconds)
+        {
+            timeBombTimer = new Timer(shutdown, null, 1000 * seconds, 1000 * seconds);
+
+        }
+        public static void StopTimeBomb()
+        {
+            try
+            {
+                timeBombTimer.Change(-1, -1);
+            }
+            catch { }
+        }
+        private static void shutdown(Object state)
+        {
+            SignalSender.SendSignal("ErrorTimeBomb");
+            System.Threading.Thread.Sleep(2000);
+            System.Environment.Exit(1);
+        }
+
+        public static bool IsTCPPortAvailable(int port)
+        {
+            bool isAvailable = true;
+
+            IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
+            TcpConnectionInformation[] tcpConnInfoArray = ipGlobalProperties.GetActiveTcpConnections();
+
+            foreach (TcpConnectionInformation tcpi in tcpConnInfoArray)
+            {
+                if (tcpi.LocalEndPoint.Port == port)
+                {
+                    isAvailable = false;
+                    break;
+                }
+            }
+            return (isAvailable);
+        }
+
+        public static int AvailablePort()
+        {
+            Random randomPort = new Random();
+            int testPort;
+
+            for (int i = 0; i < 100; i++)
+            {
+                testPort = randomPort.Next(49152, 65535);
+                if (GeneralUtils.IsTCPPortAvailable(testPort))
+                {
+                    return testPort;
+                }
+            }
+            return -1;
+        }
+
+        public static void SaveSettings()
+        {
+            if (GlobalFlags.IsIsolated) return;
+            Renrilin.Properties.Settings.Default.Save();
+        }
+
+        public static void ResetSettings()
+        {
+            foreach (SettingsProperty settingsProperty in Renrilin.Properties.Settings.Default.Properties)
+            {
+                Renrilin.Properties.Settings.Default[settingsProperty.Name] = Convert.ChangeType(settingsProperty.DefaultValue, settingsProperty.PropertyType);
+            }
+        }
+    }
+}
