@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using AirTunesCommon;
 using Org.BouncyCastle.Crypto;
 using System.Security.Cryptography;
 using Org.BouncyCastle.Security;

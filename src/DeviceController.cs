@@ -12,7 +12,6 @@ using Microsoft.Win32;
 using Mono.Zeroconf;
 using Renrilin.Utilities;
 using Renrilin;
-using Util;
 using System.Collections.ObjectModel;
 
 namespace Renrilin

@@ -61,7 +61,7 @@ public partial class MainWindow : Window {
             // the same 350 ms rule as later ones.
             timeOfDeactivation = DateTime.Now.TimeOfDay.TotalMilliseconds;
             if (!Global.GlobalFlags.IsIsolated && Properties.Settings.Default.AutoCheckForUpdates)
-                Common.Updater.UpdateChecker.Instance.CheckForUpdate(true);
+                Updater.UpdateChecker.Instance.CheckForUpdate(true, this);
             InitializeComponent();
             deviceList.ItemsSource = DeviceController.Instance.Devices;
             DataContext = DeviceController.Instance;
@@ -481,7 +481,7 @@ public partial class MainWindow : Window {
             }
             Hide();
             try {
-                Common.Updater.UpdateChecker.Dispose();
+                Updater.UpdateChecker.Dispose();
                 if(stopVideoOnExit) {
                     VLCController.Instance.StopVLC();
                 }

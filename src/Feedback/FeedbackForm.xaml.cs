@@ -42,7 +42,7 @@ namespace Renrilin.Feedback {
         /// Skip records the current version, so the prompt is not shown again for this version.
         /// </summary>
         private void Button_Click_1(object sender, RoutedEventArgs e) {
-            Properties.Settings.Default.FeedbackIgnoreVersion = Util.EnvironmentCheck.ApplicationVersion().ToString();
+            Properties.Settings.Default.FeedbackIgnoreVersion = Util.EnvironmentCheck.RenrilinVersion().ToString();
             Util.GeneralUtils.SaveSettings();
             Close();
         }
@@ -54,7 +54,7 @@ namespace Renrilin.Feedback {
         private void Button_Click_2(object sender, RoutedEventArgs e) {
             if (feedbackText.Text!=null && feedbackText.Text.Length>0) {
                 FeedbackSender.SendFeedback(feedbackText.Text);
-                Properties.Settings.Default.FeedbackIgnoreVersion = Util.EnvironmentCheck.ApplicationVersion().ToString();
+                Properties.Settings.Default.FeedbackIgnoreVersion = Util.EnvironmentCheck.RenrilinVersion().ToString();
                 Util.GeneralUtils.SaveSettings();
             }
             Close();

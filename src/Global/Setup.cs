@@ -1,4 +1,4 @@
-namespace Global {
+namespace Renrilin.Global {
     using System.Windows;
     using System.Windows.Markup;
 

@@ -13,10 +13,8 @@ using Mono.Zeroconf;
 using System.Text.RegularExpressions;
 using System.IO;
 using System.Runtime.CompilerServices;
-using LanviRixInterop;
 using Renrilin.Video;
 using Renrilin.Global;
-using Renrilin.UtilsAndExtns.Util;
 
 
 

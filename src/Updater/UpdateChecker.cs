@@ -1,10 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.Net;
+using WebRequest = System.Net.WebRequest;
 using System.Threading;
 using System.Windows;
 using System.Xml;
 using Renrilin.Properties;
+using Renrilin.Global;
 using Renrilin.Utilities;
 
 namespace Renrilin.Updater

@@ -71,7 +71,7 @@ namespace Renrilin.Utilities
                 }
                 toReturn = defaultDevice.DeviceFriendlyName + "_" + defaultDevice.AudioEndpointVolume.HardwareSupport.HasFlag(EEndpointHardwareSupport.Mute).ToString().Substring(0, 1)
                     + defaultDevice.AudioEndpointVolume.HardwareSupport.HasFlag(EEndpointHardwareSupport.Volume).ToString().Substring(0, 1)
-                    + defaultDevice.AudioEndpointVolume.HardwareSupport.HasFlag(EEndpointHardwareSupport.VolumeStep).ToString().Substring(0, 1);
+                    + defaultDevice.AudioEndpointVolume.HardwareSupport.HasFlag(EEndpointHardwareSupport.Meter).ToString().Substring(0, 1);
             }
             catch (Exception e)
             {

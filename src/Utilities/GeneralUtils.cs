@@ -3,6 +3,7 @@ using System.Threading;
 using System.Configuration;
 using System.Net.NetworkInformation;
 using Renrilin.Properties;
+using Renrilin.Global;
 
 namespace Renrilin.Utilities
 {
@@ -51,14 +52,14 @@ namespace Renrilin.Utilities
             return (isAvailable);
         }
 
-        public static int AvailablePort()
+        public static int AvailableTCPPort(int minPort, int maxPort)
         {
             Random randomPort = new Random();
             int testPort;
 
             for (int i = 0; i < 100; i++)
             {
-                testPort = randomPort.Next(49152, 65535);
+                testPort = randomPort.Next(minPort, maxPort);
                 if (GeneralUtils.IsTCPPortAvailable(testPort))
                 {
                     return testPort;
