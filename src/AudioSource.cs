@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using NAudio.Wave;
 
 namespace Renrilin
 {
@@ -36,6 +37,11 @@ namespace Renrilin
         public List<AudioDeviceInfo> ListOfAllDevices { get { return new List<AudioDeviceInfo>(); } }
         public List<AudioDeviceInfo> ListOfCaptureDevices { get { return new List<AudioDeviceInfo>(); } }
         public List<AudioDeviceInfo> ListOfRenderDevices { get { return new List<AudioDeviceInfo>(); } }
+
+        /// <summary>
+        /// The one seam for tests: when set, AudioSource captures from it instead of the sound card.
+        /// </summary>
+        public IWaveIn TestCapture { get; set; }
 
         public void RegisterDevice(AirplayDevice device) { }
         public void UnRegisterDevice(AirplayDevice device) { }

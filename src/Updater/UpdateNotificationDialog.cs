@@ -1,14 +1,8 @@
 using System.Windows;
 
-namespace Renrilin
-{
-    // (Shells: the windows work replaces these with their XAML windows.)
-    class OptionsDialog : Window { public OptionsDialog(MainWindow mainWindow) { } }
-    class GettingStartedDialog : Window { }
-    class TrialExpiredDialog : Window { }
-}
 namespace Renrilin.Updater
 {
+    // (Shell: the windows work replaces it with its XAML window.)
     class UpdateNotificationDialog : Window
     {
         public UserResponseToUpdateNotification userResponse;
