@@ -35,14 +35,14 @@ namespace Renrilin
         /// <summary>
         /// A custom receiver from its saved settings.
         /// </summary>
-        public AirplayDevice(string fullName, IPAddress ipAddress, ushort port, bool encryption, bool digestAuth, bool isAppleTV4OrAbove)
+        public AirplayDevice(string fullName, IPAddress ipAddress, ushort port, bool encryption, bool isOpenSource, bool isAppleTV4OrAbove)
         {
             this.fullName = fullName;
             IsManual = true;
             IPAddress = ipAddress;
             Port = port;
             Encryption = encryption;
-            DigestAuth = digestAuth;
+            openSource = isOpenSource;
             IsAppleTV4OrAbove = isAppleTV4OrAbove;
             applySavedSettings();
         }
@@ -101,7 +101,7 @@ namespace Renrilin
         public IPAddress IPAddress { get; private set; }
         public ushort Port { get; private set; }
         public bool Encryption { get; private set; }
-        public bool DigestAuth { get; private set; }
+        bool openSource;
         public bool IsAppleTV4OrAbove { get; private set; }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace Renrilin
             get { return connectToggleCommand ?? (connectToggleCommand = new RelayCommand(param => { }, param => true)); }
         }
 
-        public bool IsOpenSource() { throw new NotImplementedException(); }
+        public bool IsOpenSource() { return openSource; }
         public void UpdateVolume() { }
         public void Ping() { }
         public void SendAudio(AudioData data) { }

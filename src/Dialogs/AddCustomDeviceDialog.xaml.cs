@@ -83,7 +83,7 @@ namespace Renrilin.Dialogs
             }
 
 
-            DeviceController.Instance.AddManualDevice(IPTextBox.Text, port, NameTextBox.Text, isShairport, sendUnencrypted, useDacpV1);
+            DeviceController.Instance.AddManualDevice(IPTextBox.Text, port, NameTextBox.Text, !sendUnencrypted, isShairport, useDacpV1);
 
             Close();
         }

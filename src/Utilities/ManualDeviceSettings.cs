@@ -12,7 +12,7 @@ namespace Renrilin.Utilities
         public string IPAddress;
         public ushort Port;
         public bool Encryption;
-        public bool DigestAuth;
+        public bool IsOpenSource;
         public uint UniqueID;
         public bool IsAppleTV4OrAbove;
     }
