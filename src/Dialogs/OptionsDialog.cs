@@ -1,7 +1,0 @@
-using System.Windows;
-
-namespace Renrilin
-{
-    // (Shell: the windows work replaces it with its XAML window.)
-    class OptionsDialog : Window { public OptionsDialog(MainWindow mainWindow) { } }
-}
