@@ -530,7 +530,7 @@ namespace Renrilin.HTTPRemoteControl
 
                     if (request.ProtocolVersion >= 1.1)
                     {
-                        if (request.Headers["CONNECTION"] != null && request.Headers["CONNECTION"] == "CLOSE")
+                        if (request.Headers["CONNECTION"] != null && request.Headers["CONNECTION"].ToUpper() == "CLOSE")
                         {
                             try
                             {
@@ -795,7 +795,7 @@ namespace Renrilin.HTTPRemoteControl
                         string result = JSONUtils.GetMasterInfo();
                         if (result == null)
                         {
-                            return Util.WebResponse.CreateInternalServerErrorResponse("Video Player info could not be retrieved. ");
+                            return Util.WebResponse.CreateInternalServerErrorResponse("Master info could not be retrieved. ");
                         }
                         return Util.WebResponse.CreateOKResponse("application/json", result);
                     }
@@ -910,7 +910,7 @@ namespace Renrilin.HTTPRemoteControl
                     }
 
                     Dictionary<string, string> deviceCommands = JSONUtils.GetCommandDictionary(System.Uri.UnescapeDataString(request.ContentInStr));
-                    Dictionary<string, string> deviceCommandsCaseInsensitve = new Dictionary<string, string>(deviceCommands, StringComparer.OrdinalIgnoreCase);
+                    Dictionary<string, string> deviceCommandsCaseInsensitve = deviceCommands == null ? null : new Dictionary<string, string>(deviceCommands, StringComparer.OrdinalIgnoreCase);
 
                     if (deviceCommandsCaseInsensitve == null)
                     {
@@ -1024,7 +1024,7 @@ namespace Renrilin.HTTPRemoteControl
                     }
                     if (streamingModeCommands["STREAMINGMODE"] == "CUSTOM")
                     {
-                        if (streamingModeCommands["BUFFERSIZE"] == null)
+                        if (!streamingModeCommands.ContainsKey("BUFFERSIZE"))
                         {
                             Trace.WriteLine("ProcessRequest Error 628: BufferSize is missing from the request.");
                             return Util.WebResponse.CreateBadRequestResponse("Buffer size is missing from the request.");
@@ -1055,7 +1055,7 @@ namespace Renrilin.HTTPRemoteControl
                         Trace.WriteLine("ProcessRequest Error 721: Body cannot be parsed.");
                         return Util.WebResponse.CreateBadRequestResponse(" Body cannot be parsed.");
                     }
-                    if (commands["CAPTUREMODE"] == null)
+                    if (!commands.ContainsKey("CAPTUREMODE"))
                     {
                         Trace.WriteLine("ProcessRequest Error 729: Capture Mode missing in PUT.");
                         return Util.WebResponse.CreateBadRequestResponse("Capture Mode missing in PUT.");
@@ -1077,7 +1077,7 @@ namespace Renrilin.HTTPRemoteControl
                     }
                     else if (commands["CAPTUREMODE"] == "SPECIFIC")
                     {
-                        if (commands["SPECIFIC_ID"] == null || commands["SPECIFIC_ID"].Length == 0)
+                        if (!commands.ContainsKey("SPECIFIC_ID") || commands["SPECIFIC_ID"].Length == 0)
                         {
                             Trace.WriteLine("ProcessRequest Error 1118: SPECIFIC_ID is missing from the request.");
                             return Util.WebResponse.CreateBadRequestResponse("SPECIFIC_ID is missing from the request.");
@@ -1094,12 +1094,12 @@ namespace Renrilin.HTTPRemoteControl
                     }
                     else if (commands["CAPTUREMODE"] == "VIRTUAL")
                     {
-                        if(commands["VIRTUAL_IN_ID"] == null || commands["VIRTUAL_IN_ID"].Length == 0)
+                        if(!commands.ContainsKey("VIRTUAL_IN_ID") || commands["VIRTUAL_IN_ID"].Length == 0)
                         {
                             Trace.WriteLine("ProcessRequest Error 755: VIRTUAL_IN_ID is missing from the request.");
                             return Util.WebResponse.CreateBadRequestResponse("VIRTUAL_IN_ID is missing from the request.");
                         }
-                        if (commands["VIRTUAL_OUT_ID"] == null || commands["VIRTUAL_OUT_ID"].Length == 0)
+                        if (!commands.ContainsKey("VIRTUAL_OUT_ID") || commands["VIRTUAL_OUT_ID"].Length == 0)
                         {
                             Trace.WriteLine("ProcessRequest Error 761: VIRTUAL_OUT_ID is missing from the request.");
                             return Util.WebResponse.CreateBadRequestResponse("VIRTUAL_OUT_ID is missing from the request.");
@@ -1134,7 +1134,7 @@ namespace Renrilin.HTTPRemoteControl
                         return Util.WebResponse.CreateBadRequestResponse("Zero Body Length.");
                     }
                     Dictionary<string, string> vPlayerCommands = JSONUtils.GetCommandDictionary(System.Uri.UnescapeDataString(request.ContentInStr));
-                    Dictionary<string, string> vPlayerCommandsCaseInsensitive = new Dictionary<string, string>(vPlayerCommands, StringComparer.OrdinalIgnoreCase);
+                    Dictionary<string, string> vPlayerCommandsCaseInsensitive = vPlayerCommands == null ? null : new Dictionary<string, string>(vPlayerCommands, StringComparer.OrdinalIgnoreCase);
                     if (vPlayerCommandsCaseInsensitive == null || vPlayerCommandsCaseInsensitive.Count == 0)
                     {
                         Trace.WriteLine("ProcessRequest Error 831: Body cannot be parsed.");
@@ -1149,7 +1149,7 @@ namespace Renrilin.HTTPRemoteControl
                     else if (vPlayerCommandsCaseInsensitive.ContainsKey("VIDEOLOCATION") && vPlayerCommandsCaseInsensitive["VIDEOLOCATION"].Length != 0)
                     {
                         string result = null;
-                        if (!vPlayerCommandsCaseInsensitive.ContainsKey("ONLINE") || (vPlayerCommandsCaseInsensitive.ContainsKey("ONLINE") && vPlayerCommandsCaseInsensitive["ONLINE"] == "FALSE")) //Default is offline.
+                        if (!vPlayerCommandsCaseInsensitive.ContainsKey("ONLINE") || (vPlayerCommandsCaseInsensitive.ContainsKey("ONLINE") && vPlayerCommandsCaseInsensitive["ONLINE"].ToUpper() == "FALSE")) //Default is offline.
                         {
                             result = VLCController.Instance.PlaybackVideoOnVLC(vPlayerCommandsCaseInsensitive["VIDEOLOCATION"], false);
                         }
@@ -1202,7 +1202,7 @@ namespace Renrilin.HTTPRemoteControl
                         return Util.WebResponse.CreateBadRequestResponse("Body length is zero.");
                     }
                     Dictionary<string, string> licCommands = JSONUtils.GetCommandDictionary(System.Uri.UnescapeDataString(request.ContentInStr));
-                    Dictionary<string, string> licCommandsCaseInsensitif = new Dictionary<string, string>(licCommands, StringComparer.OrdinalIgnoreCase);
+                    Dictionary<string, string> licCommandsCaseInsensitif = licCommands == null ? null : new Dictionary<string, string>(licCommands, StringComparer.OrdinalIgnoreCase);
 
                     if (licCommandsCaseInsensitif == null || licCommandsCaseInsensitif.Count == 0 || licCommandsCaseInsensitif.Count > 2)
                     {

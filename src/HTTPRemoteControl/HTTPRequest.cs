@@ -39,9 +39,10 @@ namespace Renrilin.HTTPRemoteControl
         /// Parses one raw HTTP request held in a string. Returns null when the request line does
         /// not split into exactly three space-separated parts, when a header line has no colon, or
         /// when reading the body throws. The request line, header names and header values are all
-        /// upper-cased, so lookups must use upper-case keys such as "CONTENT-LENGTH".
+        /// upper-cased (values only when upperCaseValues is true), so lookups must use upper-case
+        /// keys such as "CONTENT-LENGTH".
         /// </summary>
-        public static HTTPRequest CreateHTTPRequestObject(string rawRequest)
+        public static HTTPRequest CreateHTTPRequestObject(string rawRequest, bool upperCaseValues = true)
         {
             HTTPRequest httpRequest = new HTTPRequest();
             httpRequest.RawRequest = rawRequest;
@@ -89,7 +90,7 @@ namespace Renrilin.HTTPRemoteControl
 
                     string headerValue = line.Substring(pos, line.Length - pos);
                     // A repeated header overwrites the earlier value rather than adding to it.
-                    httpRequest.Headers[headerName.ToUpper()] = headerValue.ToUpper();
+                    httpRequest.Headers[headerName.ToUpper()] = upperCaseValues ? headerValue.ToUpper() : headerValue;
                 }
                 //Read Body
                 if (httpRequest.Method.StartsWith("PUT") || httpRequest.Method.StartsWith("POST"))

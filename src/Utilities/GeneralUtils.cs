@@ -49,6 +49,14 @@ namespace Renrilin.Utilities
                     break;
                 }
             }
+            // Listening sockets are not among the connections on Windows.
+            foreach (System.Net.IPEndPoint listener in ipGlobalProperties.GetActiveTcpListeners())
+            {
+                if (listener.Port == port)
+                {
+                    isAvailable = false;
+                }
+            }
             return (isAvailable);
         }
 
