@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Web.Script.Serialization;
+using Renrilin.Global;
 
 namespace Renrilin.Utilities
 {
     /// <summary>
-    /// What is kept of one receiver between runs. (Shell: the receivers work fills it in.)
+    /// What is kept of one receiver between runs.
     /// </summary>
     class DeviceSettings
     {
@@ -18,11 +22,102 @@ namespace Renrilin.Utilities
         public string Password;
     }
 
+    /// <summary>
+    /// The receivers' settings by FullName: Init reads them from their file, SaveSettings keeps
+    /// one in memory, Flush writes them all back.
+    /// </summary>
     static class DeviceSettingsManager
     {
-        public static void Init() { }
-        public static void SaveSettings(DeviceSettings settings) { }
-        public static void Flush() { }
-        public static DeviceSettings GetSettings(string fullName) { return null; }
+        public const string FileName = "DeviceSettings.json";
+
+        static object sync = new object();
+        static Dictionary<string, DeviceSettings> settings = new Dictionary<string, DeviceSettings>();
+
+        public static void Init()
+        {
+            lock (sync)
+            {
+                settings = new Dictionary<string, DeviceSettings>();
+                foreach (DeviceSettings item in SettingsFile.Read<DeviceSettings>(FileName))
+                {
+                    settings[item.FullName] = item;
+                }
+            }
+        }
+
+        public static void SaveSettings(DeviceSettings deviceSettings)
+        {
+            lock (sync)
+            {
+                settings[deviceSettings.FullName] = deviceSettings;
+            }
+        }
+
+        public static void Flush()
+        {
+            lock (sync)
+            {
+                SettingsFile.Write(FileName, new List<DeviceSettings>(settings.Values));
+            }
+        }
+
+        /// <summary>
+        /// The settings kept for the receiver, or null when there are none.
+        /// </summary>
+        public static DeviceSettings GetSettings(string fullName)
+        {
+            DeviceSettings found;
+            lock (sync)
+            {
+                return fullName != null && settings.TryGetValue(fullName, out found) ? found : null;
+            }
+        }
+    }
+
+    /// <summary>
+    /// A list kept as JSON in a file of the user's application-data folder (RenriLin\name).
+    /// Nothing is written while the program runs isolated.
+    /// </summary>
+    static class SettingsFile
+    {
+        public static string PathOf(string name)
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RenriLin", name);
+        }
+
+        /// <summary>
+        /// The list in the file; empty when there is no file or it cannot be read.
+        /// </summary>
+        public static List<T> Read<T>(string name)
+        {
+            try
+            {
+                if (File.Exists(PathOf(name)))
+                {
+                    return new JavaScriptSerializer().Deserialize<List<T>>(File.ReadAllText(PathOf(name))) ?? new List<T>();
+                }
+            }
+            catch (Exception e)
+            {
+                Trace.TraceError("Unable to read " + name + ": " + e.Message);
+                SignalSender.SendSignal("ErrSettingsRead_" + name + e.Message);
+            }
+            return new List<T>();
+        }
+
+        public static void Write<T>(string name, List<T> list)
+        {
+            if (GlobalFlags.IsIsolated) return;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(PathOf(name)));
+                File.WriteAllText(PathOf(name), new JavaScriptSerializer().Serialize(list));
+            }
+            catch (Exception e)
+            {
+                Trace.TraceError("Unable to write " + name + ": " + e.Message);
+                SignalSender.SendSignal("ErrSettingsWrite_" + name + e.Message);
+            }
+        }
     }
 }
