@@ -45,9 +45,16 @@ namespace Renrilin
             instance = null;
         }
 
+        /// <summary>
+        /// Guards registration and the start and stop of capture; convertLock guards the
+        /// conversion, so the capture thread never waits for a start or stop.
+        /// </summary>
         object syncRoot = new object();
+        object convertLock = new object();
         List<AirplayDevice> registeredDevices = new List<AirplayDevice>();
-        IWaveIn capture;
+        volatile AirplayDevice[] receivers = new AirplayDevice[0];
+        volatile IWaveIn capture;
+        EventHandler<WaveInEventArgs> dataHandler;
         bool playingSilence;
         BufferedWaveProvider captured;
         IWaveProvider converted;
@@ -189,6 +196,7 @@ namespace Renrilin
                 if (registeredDevices.Contains(device))
                     return;
                 registeredDevices.Add(device);
+                receivers = registeredDevices.ToArray();
                 if (capture == null)
                     startCapture();
             }
@@ -199,6 +207,7 @@ namespace Renrilin
             lock (syncRoot)
             {
                 registeredDevices.Remove(device);
+                receivers = registeredDevices.ToArray();
                 if (registeredDevices.Count == 0)
                     stopCapture();
             }
@@ -209,6 +218,7 @@ namespace Renrilin
             lock (syncRoot)
             {
                 registeredDevices.Clear();
+                receivers = new AirplayDevice[0];
                 stopCapture();
             }
         }
@@ -245,23 +255,27 @@ namespace Renrilin
             try
             {
                 newCapture = createCapture();
-                captured = new BufferedWaveProvider(newCapture.WaveFormat) { ReadFully = false, DiscardOnBufferOverflow = true };
-                WaveFormat format = captured.WaveFormat;
-                if (format.Encoding == WaveFormatEncoding.Pcm && format.BitsPerSample == 16 && format.Channels == 2 && format.SampleRate == 44100)
+                lock (convertLock)
                 {
-                    converted = captured;
+                    captured = new BufferedWaveProvider(newCapture.WaveFormat) { ReadFully = false, DiscardOnBufferOverflow = true };
+                    WaveFormat format = captured.WaveFormat;
+                    if (format.Encoding == WaveFormatEncoding.Pcm && format.BitsPerSample == 16 && format.Channels == 2 && format.SampleRate == 44100)
+                    {
+                        converted = captured;
+                    }
+                    else
+                    {
+                        ISampleProvider samples = captured.ToSampleProvider();
+                        if (format.Channels != 2)
+                            samples = new MultiplexingSampleProvider(new[] { samples }, 2);
+                        if (format.SampleRate != 44100)
+                            samples = new WdlResamplingSampleProvider(samples, 44100);
+                        converted = new SampleToWaveProvider16(samples);
+                    }
+                    packetFill = 0;
                 }
-                else
-                {
-                    ISampleProvider samples = captured.ToSampleProvider();
-                    if (format.Channels != 2)
-                        samples = new MultiplexingSampleProvider(new[] { samples }, 2);
-                    if (format.SampleRate != 44100)
-                        samples = new WdlResamplingSampleProvider(samples, 44100);
-                    converted = new SampleToWaveProvider16(samples);
-                }
-                packetFill = 0;
-                newCapture.DataAvailable += capture_DataAvailable;
+                dataHandler = (sender, e) => capture_DataAvailable(newCapture, e);
+                newCapture.DataAvailable += dataHandler;
                 capture = newCapture;
                 newCapture.StartRecording();
             }
@@ -296,7 +310,7 @@ namespace Renrilin
             if (oldCapture == null)
                 return;
             capture = null;
-            oldCapture.DataAvailable -= capture_DataAvailable;
+            oldCapture.DataAvailable -= dataHandler;
             try
             {
                 oldCapture.StopRecording();
@@ -316,13 +330,12 @@ namespace Renrilin
         /// Converts what the capture delivered and sends every complete packet to each
         /// registered receiver, with the equalizer applied.
         /// </summary>
-        void capture_DataAvailable(object sender, WaveInEventArgs e)
+        void capture_DataAvailable(IWaveIn source, WaveInEventArgs e)
         {
             List<AudioData> packets = new List<AudioData>();
-            AirplayDevice[] devices;
-            lock (syncRoot)
+            lock (convertLock)
             {
-                if (capture == null)
+                if (source != capture)
                     return;
                 captured.AddSamples(e.Buffer, 0, e.BytesRecorded);
                 int read;
@@ -343,8 +356,8 @@ namespace Renrilin
                         packetFill = 0;
                     }
                 } while (read > 0);
-                devices = registeredDevices.ToArray();
             }
+            AirplayDevice[] devices = receivers;
             foreach (AudioData data in packets)
             {
                 foreach (AirplayDevice device in devices)
