@@ -548,8 +548,7 @@ namespace Renrilin
                 streamStart = lastAudio;
                 SubState = ConnectedSubState.Streaming;
                 setBufferring(true, 0);
-                if (!IsOpenSource())
-                    LicenseChecker.startTimer();
+                LicenseChecker.startTimer(this);
             }
         }
 
