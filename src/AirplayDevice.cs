@@ -160,7 +160,7 @@ namespace Renrilin
             }
         }
 
-        // ---- connection (streaming work) ----
+        // The connection: an RTSP session, and the audio over RTP.
         const int FramesPerPacket = 352;
         /// <summary>
         /// The RSA modulus (exponent 65537) with which classic AirPlay receivers unwrap the AES key.

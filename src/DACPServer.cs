@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Renrilin.HTTPRemoteControl;
 
 namespace Renrilin
 {
@@ -17,7 +16,6 @@ namespace Renrilin
     class DACPServer
     {
         const int VolumeStep = 5;
-        const int MaxHeadLength = 8192;
 
         /// <summary>
         /// 16 hex characters, new for each run; the receivers are told it on connect.
@@ -98,7 +96,7 @@ namespace Renrilin
                 {
                     NetworkStream ns = client.GetStream();
                     ns.ReadTimeout = 5000;
-                    string status = processRequest(HTTPRequest.CreateHTTPRequestObject(readHead(ns)));
+                    string status = processRequest(Util.WebRequest.ReadRequestFromStream(ns));
                     byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
                     ns.Write(reply, 0, reply.Length);
                 }
@@ -110,25 +108,9 @@ namespace Renrilin
         }
 
         /// <summary>
-        /// Reads the request line and headers, up to the blank line that ends them.
-        /// </summary>
-        static string readHead(NetworkStream ns)
-        {
-            StringBuilder head = new StringBuilder();
-            int b;
-            while (head.Length < MaxHeadLength && (b = ns.ReadByte()) != -1)
-            {
-                head.Append((char)b);
-                if (head.Length >= 4 && head.ToString(head.Length - 4, 4) == "\r\n\r\n")
-                    break;
-            }
-            return head.ToString();
-        }
-
-        /// <summary>
         /// Returns the status line's code and reason.
         /// </summary>
-        string processRequest(HTTPRequest request)
+        string processRequest(Util.WebRequest request)
         {
             uint activeRemote;
             if (request == null || !uint.TryParse(request.Headers["ACTIVE-REMOTE"], out activeRemote))
@@ -136,8 +118,8 @@ namespace Renrilin
             AirplayDevice device = DeviceController.IsInstanceAlive() ? DeviceController.Instance.DeviceForActiveRemote(activeRemote) : null;
             if (device == null)
                 return "404 Not Found";
-            Trace.WriteLine("DACPServer: " + request.Resource + " for " + device.Name);
-            switch (request.Resource.Split('?')[0])
+            Trace.WriteLine("DACPServer: " + request.RequestURI + " for " + device.Name);
+            switch (request.RequestURI.Split('?')[0])
             {
                 case "/CTRL-INT/1/VOLUMEUP":
                     device.Volume = Math.Min(100, device.Volume + VolumeStep);
