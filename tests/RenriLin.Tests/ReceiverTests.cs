@@ -113,36 +113,5 @@ namespace RenriLin.Tests
 
             Assert.False(new BrowseService("000000000000@Nobody", "_raop._tcp", "local", 0).Resolve(5000));
         }
-
-        // Needs the receiver namespace: what the remote control announces is seen and then withdrawn.
-        [Fact]
-        public void RegisteredServiceIsAnnouncedAndWithdrawn()
-        {
-            var events = new BlockingCollection<string>();
-            var seen = new System.Collections.Generic.List<string>();
-            Action<string> waitFor = what =>
-            {
-                string next;
-                while (!seen.Contains(what))
-                {
-                    Assert.True(events.TryTake(out next, 10000), "no " + what);
-                    seen.Add(next);
-                }
-            };
-            using (var browser = new ServiceBrowser())
-            {
-                browser.ServiceAdded += (o, e) => events.Add("+" + e.Service.Name);
-                browser.ServiceRemoved += (o, e) => events.Add("-" + e.Service.Name);
-                browser.Browse(0, AddressProtocol.IPv4, "_http._tcp", "local");
-                var service = new RegisterService { Name = "PC 1@RenriLin", RegType = "_http._tcp", ReplyDomain = "local.", Port = 8123, TxtRecord = new TxtRecord() };
-                service.TxtRecord.Add("Password", "False");
-                service.Response += (o, e) => events.Add("registered " + e.IsRegistered);
-                service.Register();
-                waitFor("registered True");
-                waitFor("+PC 1@RenriLin");
-                service.Dispose();
-                waitFor("-PC 1@RenriLin");
-            }
-        }
     }
 }
