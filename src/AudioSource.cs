@@ -364,14 +364,7 @@ namespace Renrilin
                 {
                     try
                     {
-                        // Each receiver gets its own copy, as it may encrypt the bytes for its session.
-                        device.SendAudio(new AudioData
-                        {
-                            AudioPacketBytes = (byte[])data.AudioPacketBytes.Clone(),
-                            AudioPacketSize = data.AudioPacketSize,
-                            SeqNum = data.SeqNum,
-                            PacketMetadata = data.PacketMetadata
-                        });
+                        device.SendAudio(data);
                     }
                     catch (Exception ex)
                     {
