@@ -43,16 +43,17 @@ namespace Renrilin
         }
 
         /// <summary>
-        /// A custom receiver from its saved settings.
+        /// A custom receiver from its saved settings. digestAuth is the type the user chose; the
+        /// connection answers a receiver's 401 with Digest authentication either way, and only what
+        /// a receiver announces on Bonjour marks it open source.
         /// </summary>
-        public AirplayDevice(string fullName, IPAddress ipAddress, ushort port, bool encryption, bool isOpenSource, bool isAppleTV4OrAbove)
+        public AirplayDevice(string fullName, IPAddress ipAddress, ushort port, bool encryption, bool digestAuth, bool isAppleTV4OrAbove)
         {
             this.fullName = fullName;
             IsManual = true;
             IPAddress = ipAddress;
             Port = port;
             Encryption = encryption;
-            openSource = isOpenSource;
             IsAppleTV4OrAbove = isAppleTV4OrAbove;
             applySavedSettings();
         }
@@ -313,10 +314,29 @@ namespace Renrilin
             {
                 if (DeviceVerificationKey == null)
                     DeviceVerificationKey = DeviceVerificationHandler.Pair(Environment.MachineName, this);
-                DeviceVerificationHandler.Verify(DeviceVerificationKey, this);
+                try
+                {
+                    DeviceVerificationHandler.Verify(DeviceVerificationKey, this);
+                }
+                catch (Exception)
+                {
+                    // The receiver no longer knows this pairing: the next connect pairs again with a PIN.
+                    DeviceVerificationKey = null;
+                    throw;
+                }
                 log("Pair-verify done");
             }
-            check(rtsp.Request("OPTIONS", "*"));
+            RTSPResponse options = rtsp.Request("OPTIONS", "*");
+            if (options.StatusCode == 401 && !RemoteControlled)
+            {
+                string typed = askPassword();
+                if (!string.IsNullOrEmpty(typed))
+                {
+                    Password = rtsp.Password = typed;
+                    options = rtsp.Request("OPTIONS", "*");
+                }
+            }
+            check(options);
 
             string local = rtsp.LocalAddress.ToString();
             uint id = randomUInt();
@@ -361,7 +381,7 @@ namespace Renrilin
                 connected = true;
                 Status = DeviceStatus.Connected;
             }
-            if (Password != null)
+            if (rtsp.PasswordAsked)
                 SavePassword = true;
             sendVolume();
             AudioSource.Instance.RegisterDevice(this);
@@ -654,6 +674,14 @@ namespace Renrilin
         public string UserInput()
         {
             return Microsoft.VisualBasic.Interaction.InputBox("Type the PIN that " + Name + " shows.", "RenriLin", "");
+        }
+
+        /// <summary>
+        /// The receiver's password as the user types it; empty when cancelled.
+        /// </summary>
+        string askPassword()
+        {
+            return Microsoft.VisualBasic.Interaction.InputBox(Name + " asks for a password.", "RenriLin", "");
         }
 
         public void Dispose()

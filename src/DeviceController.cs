@@ -355,7 +355,7 @@ namespace Renrilin
             pingAllInProgress = false;
         }
 
-        public void AddManualDevice(string ip, ushort port, string Name, Boolean encryption, Boolean isOpenSource, Boolean isAppleTV4OrAbove)
+        public void AddManualDevice(string ip, ushort port, string Name, Boolean encryption, Boolean digestAuth, Boolean isAppleTV4OrAbove)
         {
             IPAddress tmp;
             if (IPAddress.TryParse(ip, out tmp) == false)
@@ -380,7 +380,7 @@ namespace Renrilin
             deviceSetting.IPAddress = ip;
             deviceSetting.Port = port;
             deviceSetting.Encryption = encryption;
-            deviceSetting.IsOpenSource = isOpenSource;
+            deviceSetting.DigestAuth = digestAuth;
             deviceSetting.UniqueID = uniquePostFix;
             deviceSetting.IsAppleTV4OrAbove = isAppleTV4OrAbove;     
 
@@ -445,7 +445,7 @@ namespace Renrilin
                     IPAddress ipAddress;
                     if (IPAddress.TryParse(device.IPAddress,out ipAddress))
                     {
-                        d = new AirplayDevice(device.FullName, ipAddress, device.Port, device.Encryption, device.IsOpenSource, device.IsAppleTV4OrAbove);
+                        d = new AirplayDevice(device.FullName, ipAddress, device.Port, device.Encryption, device.DigestAuth, device.IsAppleTV4OrAbove);
                         d.PropertyChanged += device_PropertyChanged;
                         devices.Add(d);
 

@@ -585,6 +585,14 @@ public partial class MainWindow : Window {
             ShowEqualizer();
         }
 
+        private void GettingStartedLinkClicked(object sender, RoutedEventArgs e)
+        {
+            if (gettingStartedDialog == null || !gettingStartedDialog.IsVisible)
+                gettingStartedDialog = new GettingStartedDialog();
+            gettingStartedDialog.Show();
+            gettingStartedDialog.Activate();
+        }
+
         #pragma warning restore 1591
     }
 }

@@ -31,6 +31,10 @@ namespace Renrilin
 
         public string Password;
         /// <summary>
+        /// True once the receiver has answered 401 on this connection.
+        /// </summary>
+        public bool PasswordAsked { get; private set; }
+        /// <summary>
         /// Header lines ending in CRLF that every request carries (client and remote IDs, Session).
         /// </summary>
         public string CommonHeaders = "";
@@ -69,6 +73,7 @@ namespace Renrilin
             lock (requestLock)
             {
                 RTSPResponse response = send(method, uri, headers, body, contentType);
+                PasswordAsked |= response.StatusCode == 401;
                 if (response.StatusCode == 401 && Password != null && response.Headers.ContainsKey("WWW-Authenticate"))
                 {
                     string challenge = response.Headers["WWW-Authenticate"];

@@ -221,6 +221,7 @@ namespace Mono.Zeroconf
                     p.Kill();
             }
             catch (InvalidOperationException) { }
+            catch (System.ComponentModel.Win32Exception) { } // it exited between the check and Kill
             p.Dispose();
         }
 

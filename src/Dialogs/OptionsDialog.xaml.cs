@@ -25,7 +25,6 @@ namespace Renrilin
             captureModeBox.ItemsSource = Enum.GetValues(typeof(CaptureModeEnum));
             settingsPanel.DataContext = Properties.Settings.Default;
             controllerPanel.DataContext = DeviceController.Instance;
-            eqPanel.DataContext = Equalizer.Equalizer.getInstance();
             videoPanel.DataContext = VLCController.Instance;
             remotePanel.DataContext = HTTPRemote.Instance;
             audioPanel.DataContext = AudioSource.Instance;

@@ -13,7 +13,7 @@ namespace Renrilin.Utilities
         public string IPAddress;
         public ushort Port;
         public bool Encryption;
-        public bool IsOpenSource;
+        public bool DigestAuth;
         public uint UniqueID;
         public bool IsAppleTV4OrAbove;
     }

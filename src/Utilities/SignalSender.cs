@@ -1,11 +1,12 @@
+// Stand-in for the program's signal and feedback server, which the program does not name: every
+// signal goes to Trace.
 using System.Diagnostics;
 using System.Threading;
 
 namespace Renrilin.Utilities
 {
     /// <summary>
-    /// Records a named event. The program names no telemetry server, so every signal goes to
-    /// Trace.
+    /// Records a named event.
     /// </summary>
     static class SignalSender
     {

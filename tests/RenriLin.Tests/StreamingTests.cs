@@ -32,6 +32,9 @@ namespace RenriLin.Tests
             DeviceController.Dispose();
         }
 
+        /// <summary>
+        /// A custom receiver as the dialog adds one of type "Shairport" (digestAuth).
+        /// </summary>
         AirplayDevice add(string name, ushort port, bool encryption)
         {
             controller.AddManualDevice("127.0.0.1", port, name, encryption, true, false);
@@ -103,10 +106,12 @@ namespace RenriLin.Tests
         public void ControllerConnectsBothReceiversAndTheMasterVolumeLowersBoth()
         {
             AirplayDevice open = add("Open", 5000, false), locked = add("Locked", 5001, false);
-            locked.Password = "secret";
+            open.Password = locked.Password = "secret";
             controller.ConnectToggleCommand.Execute(null);
             Assert.True(waitFor(() => controller.NumberOfConnectedDevices == 2), locked.LogQ.GetAllLog());
             Assert.Equal(DeviceControllerStatusEnum.Connected, controller.Status);
+            Assert.True(locked.SavePassword);
+            Assert.False(open.SavePassword, "Open never asked for the password");
             Thread.Sleep(3000);
             double openLoud = toneLevel("open.pcm"), lockedLoud = toneLevel("locked.pcm");
 
@@ -124,6 +129,7 @@ namespace RenriLin.Tests
         public void LockedReceiverWithoutTheRightPasswordEndsDisconnectedWithTheReason()
         {
             AirplayDevice locked = add("Locked", 5001, false);
+            locked.RemoteControlled = true;
             foreach (string password in new[] { null, "wrong" })
             {
                 locked.Password = password;
@@ -134,6 +140,46 @@ namespace RenriLin.Tests
             Assert.Contains("asks for a password", log);
             Assert.Contains("refused the password", log);
             Assert.False(locked.SavePassword);
+        }
+
+        [Fact]
+        public void TrialEndDisconnectsACustomReceiverTypedAsShairport()
+        {
+            AirplayDevice typed = add("Open", 5000, false);
+            var expired = new ManualResetEventSlim();
+            LicenseChecker.trialExpired = () => { controller.DisconnectAllButOpenSourceDevices(); expired.Set(); };
+            try
+            {
+                typed.ConnectToggleCommand.Execute(null);
+                Assert.True(waitFor(() => typed.SubState == AirplayDevice.ConnectedSubState.Streaming), typed.LogQ.GetAllLog());
+                LicenseChecker.startTimer(typed, 100);
+                Assert.False(expired.Wait(800), "the session's own trial time is already running");
+
+                LicenseChecker.stopTimer();
+                LicenseChecker.startTimer(typed, 300);
+                LicenseChecker.stopTimer();
+                Assert.False(expired.Wait(800), "a stopped trial timer must not fire");
+
+                LicenseChecker.startTimer(typed, 100);
+                Assert.True(expired.Wait(5000));
+                Assert.True(waitFor(() => typed.Status == AirplayDevice.DeviceStatus.Disconnected));
+            }
+            finally
+            {
+                LicenseChecker.stopTimer();
+                LicenseChecker.trialExpired = null;
+            }
+        }
+
+        [Fact]
+        public void PairingKeyThatNoLongerVerifiesIsDropped()
+        {
+            controller.AddManualDevice("127.0.0.1", 5000, "TV", false, false, true);
+            AirplayDevice tv = controller.Devices.Single();
+            tv.DeviceVerificationKey = Convert.ToBase64String(new byte[32]);
+            tv.ConnectToggleCommand.Execute(null);
+            Assert.True(waitFor(() => tv.Status == AirplayDevice.DeviceStatus.Disconnected));
+            Assert.Null(tv.DeviceVerificationKey);
         }
     }
 }
