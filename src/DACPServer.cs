@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -96,8 +95,9 @@ namespace Renrilin
                 {
                     NetworkStream ns = client.GetStream();
                     ns.ReadTimeout = 5000;
-                    string status = processRequest(Util.WebRequest.ReadRequestFromStream(ns));
-                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                    Util.WebResponse response = new Util.WebResponse(processRequest(Util.WebRequest.ReadRequestFromStream(ns)));
+                    response.Headers["Connection"] = "close";
+                    byte[] reply = response.GetBytes();
                     ns.Write(reply, 0, reply.Length);
                 }
             }
@@ -107,34 +107,31 @@ namespace Renrilin
             }
         }
 
-        /// <summary>
-        /// Returns the status line's code and reason.
-        /// </summary>
-        string processRequest(Util.WebRequest request)
+        Util.HTTPResponseStatusCodes processRequest(Util.WebRequest request)
         {
             uint activeRemote;
             if (request == null || !uint.TryParse(request.Headers["ACTIVE-REMOTE"], out activeRemote))
-                return "400 Bad Request";
+                return Util.HTTPResponseStatusCodes.BAD_REQUEST;
             AirplayDevice device = DeviceController.IsInstanceAlive() ? DeviceController.Instance.DeviceForActiveRemote(activeRemote) : null;
             if (device == null)
-                return "404 Not Found";
+                return Util.HTTPResponseStatusCodes.RESOURCE_NOT_FOUND;
             Trace.WriteLine("DACPServer: " + request.RequestURI + " for " + device.Name);
             switch (request.RequestURI.Split('?')[0])
             {
                 case "/CTRL-INT/1/VOLUMEUP":
                     device.Volume = Math.Min(100, device.Volume + VolumeStep);
-                    return "204 No Content";
+                    return Util.HTTPResponseStatusCodes.NO_CONTENT;
                 case "/CTRL-INT/1/VOLUMEDOWN":
                     device.Volume = Math.Max(0, device.Volume - VolumeStep);
-                    return "204 No Content";
+                    return Util.HTTPResponseStatusCodes.NO_CONTENT;
                 case "/CTRL-INT/1/STOP":
                 case "/CTRL-INT/1/PAUSE":
                 case "/CTRL-INT/1/PLAYPAUSE":
                     if (device.Status == AirplayDevice.DeviceStatus.Connected)
                         device.ConnectToggleCommand.Execute(null);
-                    return "204 No Content";
+                    return Util.HTTPResponseStatusCodes.NO_CONTENT;
             }
-            return "404 Not Found";
+            return Util.HTTPResponseStatusCodes.RESOURCE_NOT_FOUND;
         }
 
         public void Dispose()

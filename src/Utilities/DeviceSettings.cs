@@ -90,11 +90,12 @@ namespace Renrilin.Utilities
         /// </summary>
         public static List<T> Read<T>(string name)
         {
+            string path = PathOf(name);
             try
             {
-                if (File.Exists(PathOf(name)))
+                if (File.Exists(path))
                 {
-                    return new JavaScriptSerializer().Deserialize<List<T>>(File.ReadAllText(PathOf(name))) ?? new List<T>();
+                    return new JavaScriptSerializer().Deserialize<List<T>>(File.ReadAllText(path)) ?? new List<T>();
                 }
             }
             catch (Exception e)
@@ -108,10 +109,11 @@ namespace Renrilin.Utilities
         public static void Write<T>(string name, List<T> list)
         {
             if (GlobalFlags.IsIsolated) return;
+            string path = PathOf(name);
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(PathOf(name)));
-                File.WriteAllText(PathOf(name), new JavaScriptSerializer().Serialize(list));
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, new JavaScriptSerializer().Serialize(list));
             }
             catch (Exception e)
             {

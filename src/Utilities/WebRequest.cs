@@ -89,10 +89,10 @@ namespace Renrilin.Utilities
         }
     }
 
-    enum HTTPResponseStatusCodes { OK = 200, BAD_REQUEST = 400, UNAUTHORIZED = 401, RESOURCE_NOT_FOUND = 404, INTERNAL_SERVER_ERROR = 500 }
+    enum HTTPResponseStatusCodes { OK = 200, NO_CONTENT = 204, BAD_REQUEST = 400, UNAUTHORIZED = 401, RESOURCE_NOT_FOUND = 404, INTERNAL_SERVER_ERROR = 500 }
 
     /// <summary>
-    /// A response of the remote-control server; GetBytes gives it whole, ready for the stream.
+    /// A response of the remote-control and DACP servers; GetBytes gives it whole, ready for the stream.
     /// </summary>
     class WebResponse
     {
@@ -120,6 +120,7 @@ namespace Renrilin.Utilities
             string reason = StatusCode switch
             {
                 HTTPResponseStatusCodes.OK => "OK",
+                HTTPResponseStatusCodes.NO_CONTENT => "No Content",
                 HTTPResponseStatusCodes.BAD_REQUEST => "Bad Request",
                 HTTPResponseStatusCodes.UNAUTHORIZED => "Unauthorized",
                 HTTPResponseStatusCodes.RESOURCE_NOT_FOUND => "Not Found",
