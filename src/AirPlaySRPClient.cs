@@ -16,7 +16,7 @@ namespace Renrilin
 
 		private BigInteger N;		// Large Safe Prime
 		private BigInteger g;		// Group Generator
-		private BigInteger s;		// Salt
+		private byte[] s;		// Salt
 		private BigInteger S;		// Shared session key, secret
 		private BigInteger P;		// Password
 		private BigInteger I;		// User ID
@@ -79,10 +79,9 @@ namespace Renrilin
 
 				I = new BigInteger(Encoding.UTF8.GetBytes(UserID));
 				P = new BigInteger(Encoding.UTF8.GetBytes(password));
-				s = new BigInteger(salt);
+				s = salt;
 				// B is read as unsigned so a leading byte of 0x80 or more is not taken as
-				// negative; s is read signed, which can drop a leading zero when re-serialized for
-				// M1.
+				// negative; the salt is kept as its bytes, leading zeros and all, for M1.
 				B = new BigInteger(1, serverPK);
 
 				//x = SHA1(s | SHA1(I | ":" | P))
@@ -145,18 +144,17 @@ namespace Renrilin
 			byte[] array = new byte[hash1.Length + hash2.Length];
 			System.Buffer.BlockCopy(hash1, 0, array, 0, hash1.Length);
 			System.Buffer.BlockCopy(hash2, 0, array, hash1.Length, hash2.Length);
-			// Signed constructor: if the first byte is 0x80 or more, K is negative and its
-			// unsigned bytes differ from the hash.
-			K = new BigInteger(array);
+			// Read unsigned, and written back at the full 40 bytes, so K's bytes stay the hash's.
+			K = new BigInteger(1, array);
 		}
 
 		private void calculateM1() {
 			byte[] n_bytes = BigIntegers.AsUnsignedByteArray(N);
 			byte[] g_bytes = BigIntegers.AsUnsignedByteArray(g);
-			byte[] k_bytes = BigIntegers.AsUnsignedByteArray(K);
+			byte[] k_bytes = BigIntegers.AsUnsignedByteArray(2 * digest.GetDigestSize(), K);
 			byte[] a_bytes = BigIntegers.AsUnsignedByteArray(A);
 			byte[] b_bytes = BigIntegers.AsUnsignedByteArray(B);
-			byte[] s_bytes = BigIntegers.AsUnsignedByteArray(s);
+			byte[] s_bytes = s;
 			byte[] I_bytes = BigIntegers.AsUnsignedByteArray(I);
 
 			byte[] N_Hash = new byte[digest.GetDigestSize()];
@@ -183,16 +181,15 @@ namespace Renrilin
 
 			byte[] hash = new byte[digest.GetDigestSize()];
 			digest.DoFinal(hash, 0);
-			// Stored signed; Proof exports it unsigned, which can differ when the top bit is set
-			// or the hash starts with zero bytes.
-			M1 = new BigInteger(hash);
+			// Read unsigned; Proof and M2 write it back at the digest's full 20 bytes.
+			M1 = new BigInteger(1, hash);
 		}
 
 		// M2 = SHA1( A | M1 | K )
 		private void calculateM2() {
 			byte[] a_bytes = BigIntegers.AsUnsignedByteArray(A);
-			byte[] m1_bytes = BigIntegers.AsUnsignedByteArray(M1);
-			byte[] k_bytes = BigIntegers.AsUnsignedByteArray(K);
+			byte[] m1_bytes = BigIntegers.AsUnsignedByteArray(digest.GetDigestSize(), M1);
+			byte[] k_bytes = BigIntegers.AsUnsignedByteArray(2 * digest.GetDigestSize(), K);
 
 
 			digest.BlockUpdate(a_bytes, 0, a_bytes.Length);
@@ -247,7 +244,7 @@ namespace Renrilin
 
 				// The server expects M1 alongside A; both exports are only valid after a
 				// successful Process.
-				return BigIntegers.AsUnsignedByteArray(M1);
+				return BigIntegers.AsUnsignedByteArray(digest.GetDigestSize(), M1);
 			}
 		}
 
@@ -260,7 +257,7 @@ namespace Renrilin
 					return null;
 				}
 
-				return BigIntegers.AsUnsignedByteArray(K);
+				return BigIntegers.AsUnsignedByteArray(2 * digest.GetDigestSize(), K);
 			}
 		}
 

@@ -86,8 +86,8 @@ namespace Renrilin
                 Util.GeneralUtils.SaveSettings();
                 NotifyPropertyChanged("ShowMasterPanel");
                 // Setting MasterVolume to itself re-runs the setter now that the panel state has
-                // changed. The setter returns early while the panel is hidden, so this only pushes
-                // the volume to devices when the panel is shown.
+                // changed, so the devices take the level the panel now gives: the stored one when
+                // shown, 100 when hidden.
                 MasterVolume = masterVolume;
             }
         }
@@ -187,7 +187,9 @@ namespace Renrilin
                     return;
                 }
 
-                if (!ShowMasterPanel)
+                // While the panel is hidden only the stored level may be set again, which pushes
+                // the effective 100 to the devices; any other level is ignored.
+                if (!ShowMasterPanel && value != masterVolume)
                 {
                     return;
                 }
@@ -882,6 +884,8 @@ namespace Renrilin
                             v_device.ConnectToggleCommand.Execute(null);
                         }
 
+                        // Saved first, as in ServiceLost, so the rebuilt devices come back with it.
+                        saveDeviceSettings(v_device);
                         v_device.Dispose();
                     }
                 }
@@ -890,7 +894,7 @@ namespace Renrilin
             {
                 AudioSource.Instance.UnregisterAllDevices();
             }
-            // Devices are disposed and unregistered from the audio source before the list is
+            // Devices are saved, disposed and unregistered from the audio source before the list is
             // cleared. Manual devices are then rebuilt from the saved settings before Bonjour
             // browsing restarts.
             devices.Clear();
@@ -1051,8 +1055,16 @@ namespace Renrilin
                         Trace.WriteLine("Service Removed: " + args.Service.Name);
                         // Status is recomputed after the removal is queued on the UI thread.
                         // Dispatcher.Invoke is synchronous, so the device is already gone from the
-                        // list by then.
-                        Status = findStatus();
+                        // list by then. It is computed and set under the same lock as in
+                        // device_PropertyChanged, and only when it changes.
+                        lock (lockForDevicePropertyChanged)
+                        {
+                            DeviceControllerStatusEnum v_status = findStatus();
+                            if (Status != v_status)
+                            {
+                                Status = v_status;
+                            }
+                        }
                         NotifyPropertyChanged("DeviceCount");
                     }
                     else

@@ -158,6 +158,7 @@ namespace Renrilin
 
             infoContent = BinaryPlistConverter.EncodeEPKAndAuthTag(epk, authtag);
             pairSetupResponse = helper.Post("pair-setup-pin", infoContent, infoContent.Length, "application/x-apple-binary-plist");
+            if (pairSetupResponse == null) { throw new Exception("The receiver refused the public key."); }
 
             // The random Ed25519 seed is the long-term pairing secret; Verify rebuilds the same
             // key pair from this Base64 string.
@@ -187,6 +188,10 @@ namespace Renrilin
             // The body is a 4-byte header, then the 32-byte Curve25519 key, then the 32-byte
             // Ed25519 key: 68 bytes in all.
             PostResponse pairVerifyResponse = helper.Post("pair-verify", pairVerifyPK, pairVerifyPK.Length, "application/octet-stream");
+            if (pairVerifyResponse == null)
+            {
+                throw new System.Exception("Pair-Verify failed.");
+            }
  
             // The response begins with the receiver's 32-byte Curve25519 key; the remainder is its
             // encrypted data and must be at least 64 bytes for aesCtrEncrypt.

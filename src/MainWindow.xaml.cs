@@ -265,11 +265,11 @@ public partial class MainWindow : Window {
             
             // if the new top is offscreen, place the window below the point instead
             if(newWindowTop < wpfScreenPosition.Y) {                
-                // Below the point, 20 units away. If that would pass the screen height too, Top
-                // falls back to 50.
+                // Below the point, 20 units away. If that would pass the working area's bottom too,
+                // Top falls back to 50 below the screen's top.
                 newWindowTop = wpfPoint.Y + 20;
-                if(newWindowTop + ActualHeight > wpfScreenHeight)
-                    newWindowTop = 50;        // no room below either, fall back to a fixed top offset
+                if(newWindowTop + ActualHeight > wpfWorkingAreaRightBottom.Y)
+                    newWindowTop = wpfScreenPosition.Y + 50;        // no room below either, fall back to a fixed offset from the screen's top
             }
             // check for the window appearing on a separate monitor to the left.
             if(newwindowLeft < wpfScreenPosition.X) {
@@ -538,7 +538,8 @@ public partial class MainWindow : Window {
             switch (msg)
             {
                 case WM_SETCURSOR:
-                    if (!IsOverClientArea(hwnd, wParam, lParam))
+                    // For WM_SETCURSOR the low word of lParam is already the hit-test code.
+                    if (((int)lParam & 0xFFFF) != HTCLIENT)
                     {
                         // For WM_SETCURSOR the high word of lParam holds the mouse message that
                         // triggered it, so this picks out button presses made outside the client

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
@@ -132,10 +133,8 @@ namespace Renrilin.Dialogs
         }
         private void IPPreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            // char.Parse throws unless the input is exactly one character, so a multi-character
-            // composition such as a paste of text raises here.
-            char c = char.Parse(e.Text);
-            if (c != '.' && !char.IsNumber(c))
+            // Every character of the composition is checked; a paste can bring several.
+            if (e.Text.Any(c => c != '.' && !char.IsNumber(c)))
             {
                 e.Handled = true;
             }

@@ -228,12 +228,12 @@ namespace Renrilin.Equalizer
                     if (fLeft > 1.0f)
                     {
                         fLeft = 1.0f;
-                        numberOfClips++;
+                        Interlocked.Increment(ref numberOfClips);
                     }
                     else if (fLeft < -1.0f)
                     {
                         fLeft = -1.0f;
-                        numberOfClips++;
+                        Interlocked.Increment(ref numberOfClips);
                     }
 
                     // gather back to Int16
@@ -242,12 +242,12 @@ namespace Renrilin.Equalizer
                     if (fRight > 1.0f)
                     {
                         fRight = 1.0f;
-                        numberOfClips++;
+                        Interlocked.Increment(ref numberOfClips);
                     }
                     else if (fRight < -1.0f)
                     {
                         fRight = -1.0f;
-                        numberOfClips++;
+                        Interlocked.Increment(ref numberOfClips);
                     }
                     right = (short)(fRight * 32767f);
 
@@ -370,21 +370,22 @@ namespace Renrilin.Equalizer
                     // Clip counts are per 330 ms window: over 2000 is THREE, over 500 TWO, any
                     // clip ONE.
                     Thread.Sleep(330);
+                    // Read and reset in one step, so no clip counted meanwhile is lost.
+                    int clips = Interlocked.Exchange(ref numberOfClips, 0);
 
-                    if (numberOfClips > 2000)
+                    if (clips > 2000)
                     {
                         ClipLevelProperty = ClipLevel.THREE;
                     }
-                    else if (numberOfClips > 500)
+                    else if (clips > 500)
                     {
                         ClipLevelProperty = ClipLevel.TWO;
                     }
-                    else if (numberOfClips > 0)
+                    else if (clips > 0)
                     {
                         ClipLevelProperty = ClipLevel.ONE;
                     }
                     else ClipLevelProperty = ClipLevel.ZERO;
-                    numberOfClips = 0;    
 
                     if (AudioSource.IsInstanceAlive())
                     {

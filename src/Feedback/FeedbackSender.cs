@@ -13,7 +13,7 @@ namespace Renrilin.Feedback {
         /// result.
         /// </summary>
         public static void SendFeedback(String message){
-            if (message.Length < 0) return;
+            if (message.Length == 0) return;
             Renrilin.Utilities.SignalSender.SendSignalAsync("feedback"+message);
         }
 

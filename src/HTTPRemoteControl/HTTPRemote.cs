@@ -315,6 +315,9 @@ namespace Renrilin.HTTPRemoteControl
             }
             catch (Exception ex)
             {
+                // A failure after the server thread started (such as announcing it) stops the
+                // listener and the thread too, so nothing keeps answering on the port.
+                stopServerThread();
                 server = null;
                 Trace.TraceError("Exception in starting remote server: " + ex.Message);
                 try
@@ -508,10 +511,18 @@ namespace Renrilin.HTTPRemoteControl
                     {
                         response = Util.WebResponse.CreateInternalServerErrorResponse();
                     }
-                    response.ProtocolVersion = request.ProtocolVersion;
-                    response.Protocol = request.Protocol;
+                    if (request != null)
+                    {
+                        response.ProtocolVersion = request.ProtocolVersion;
+                        response.Protocol = request.Protocol;
+                    }
                     byte[] responseBytes = response.GetBytes();
                     ns.Write(responseBytes, 0, responseBytes.Length);
+                    // A request that could not be read leaves nothing to go on: the reply ends the connection.
+                    if (request == null)
+                    {
+                        break;
+                    }
 
                     if (request.Headers["USER-AGENT"] != null && request.Headers["USER-AGENT"].ToUpper().StartsWith("TRIAL2"))
                     {

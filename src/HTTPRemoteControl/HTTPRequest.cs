@@ -36,9 +36,9 @@ namespace Renrilin.HTTPRemoteControl
         }
 
         /// <summary>
-        /// Parses one raw HTTP request held in a string. Returns null when the request line does
-        /// not split into exactly three space-separated parts, when a header line has no colon, or
-        /// when reading the body throws. The request line, header names and header values are all
+        /// Parses one raw HTTP request held in a string. Returns null when the request line is
+        /// missing or does not split into exactly three space-separated parts, when a header line
+        /// has no colon, or when reading the body throws. The request line, header names and header values are all
         /// upper-cased (values only when upperCaseValues is true), so lookups must use upper-case
         /// keys such as "CONTENT-LENGTH".
         /// </summary>
@@ -49,7 +49,7 @@ namespace Renrilin.HTTPRemoteControl
             StringReader reader = new StringReader(rawRequest);
             int contentLength = 0;
             //Read HEAD
-            string requestLine = reader.ReadLine().ToUpper(); //parse "method resource http/version" line
+            string requestLine = (reader.ReadLine() ?? "").ToUpper(); //parse "method resource http/version" line
 
             string[] elements = requestLine.Split(new char[] { ' ' });
 

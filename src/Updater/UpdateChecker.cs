@@ -20,7 +20,7 @@ namespace Renrilin.Updater
         private string downloadURL;
         private string releaseNotes;
         private MainWindow mainWindow;
-        private const string UpdateCheckURL = "http://updates.example/latestVersion.xml";
+        private const string UpdateCheckURL = "https://updates.example/latestVersion.xml";
         private UpdateNotificationDialog dialog;
 
         private UpdateChecker()
@@ -95,22 +95,29 @@ namespace Renrilin.Updater
 
             try
             {
-                XmlReader reader = XmlReader.Create(request.GetResponse().GetResponseStream());
-                while (reader.Read())
+                using (System.Net.WebResponse response = request.GetResponse())
+                using (XmlReader reader = XmlReader.Create(response.GetResponseStream()))
                 {
-                    if (reader.NodeType == XmlNodeType.Element)
+                    // ReadInnerXml leaves the reader on the node after the element, which may be the
+                    // next element itself: only the other nodes take a Read to move on.
+                    reader.Read();
+                    while (!reader.EOF)
                     {
-                        if (reader.Name == "Version")
+                        if (reader.NodeType == XmlNodeType.Element && reader.Name == "Version")
                         {
                             version = reader.ReadInnerXml();
                         }
-                        else if (reader.Name == "DownloadURL")
+                        else if (reader.NodeType == XmlNodeType.Element && reader.Name == "DownloadURL")
                         {
                             downloadURL = reader.ReadInnerXml();
                         }
-                        else if (reader.Name == "ReleaseNotes")
+                        else if (reader.NodeType == XmlNodeType.Element && reader.Name == "ReleaseNotes")
                         {
                             releaseNotes = reader.ReadInnerXml();
+                        }
+                        else
+                        {
+                            reader.Read();
                         }
                     }
                 }

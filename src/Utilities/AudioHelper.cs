@@ -194,8 +194,9 @@ namespace Renrilin.Utilities
                     }
                     WaveOutDevices.Add(waveOutDevice);
                 }
-
+                endpoint.Dispose();
             }
+            enumerator.Dispose();
             return WaveOutDevices;
         }
     }

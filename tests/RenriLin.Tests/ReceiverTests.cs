@@ -62,6 +62,12 @@ namespace RenriLin.Tests
             Assert.Equal(37, again.Volume);
             Assert.Null(again.Password);
             Assert.Equal("secret", new AirplayDevice(hall.FullName).Password);
+
+            // A refresh (as after the PC wakes) rebuilds the receivers with what was set since.
+            den.Volume = 52;
+            try { dc.refreshBrowsing(); }
+            catch (FileNotFoundException) { } // under Mono, only the browser's start (it names WPF) fails
+            Assert.Equal(52, dc.Devices.Single(d => d.Name == "Den").Volume);
         }
 
         [Fact]

@@ -49,6 +49,7 @@ namespace RenriLin.Tests
         public void BrokenRequestsAndBodiesGiveNull()
         {
             Assert.Null(WebRequest.ReadRequestFromStream(streamOf("")));
+            Assert.Null(HTTPRequest.CreateHTTPRequestObject(""));
             Assert.Null(WebRequest.ReadRequestFromStream(streamOf("GET /devices\r\n\r\n")));
             Assert.Null(WebRequest.ReadRequestFromStream(streamOf("PUT /master HTTP/1.1\r\nContent-Length: 20\r\n\r\n{\"a\":\"b\"}")));
             Assert.Null(JSONUtils.GetCommandDictionary("volume=40"));
