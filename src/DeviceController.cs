@@ -23,39 +23,39 @@ namespace Renrilin
         DACPServer                              DacpServer;
         ServiceBrowser                      browser;
 
-        private PropertyChangedEventHandler hk;
+        private PropertyChangedEventHandler propertyChanged;
 
         /// <summary>
         /// The add and remove accessors use a compare-and-swap loop so that handlers can subscribe
         /// or unsubscribe from several threads without losing an update. If another thread changes
-        /// hk between the read and the CompareExchange, the exchange fails and the loop retries
-        /// with the newer list.
+        /// propertyChanged between the read and the CompareExchange, the exchange fails and the
+        /// loop retries with the newer list.
         /// </summary>
         public event PropertyChangedEventHandler PropertyChanged{
             add{
-                PropertyChangedEventHandler originalHandler = this.hk;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler originalHandler = this.propertyChanged;
+                PropertyChangedEventHandler expected;
 
                 do{
-                    handler2 = originalHandler;
-                    PropertyChangedEventHandler handler4 = (PropertyChangedEventHandler) Delegate.Combine(handler2, value);
+                    expected = originalHandler;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler) Delegate.Combine(expected, value);
                     // CompareExchange returns the value it found. The loop ends only when that
-                    // value equals handler2, which means handler4 was actually stored.
-                    originalHandler = Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.hk, handler4, handler2);
-                } while (originalHandler != handler2);
+                    // value equals expected, which means updated was actually stored.
+                    originalHandler = Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.propertyChanged, updated, expected);
+                } while (originalHandler != expected);
             }
             remove{
-                PropertyChangedEventHandler originalHandler = this.hk;
-                PropertyChangedEventHandler handler2;
+                PropertyChangedEventHandler originalHandler = this.propertyChanged;
+                PropertyChangedEventHandler expected;
 
                 do{
-                    handler2 = originalHandler;
-                    PropertyChangedEventHandler handler4 = (PropertyChangedEventHandler) Delegate.Remove(handler2, value);
+                    expected = originalHandler;
+                    PropertyChangedEventHandler updated = (PropertyChangedEventHandler) Delegate.Remove(expected, value);
                     // The remove accessor uses the same retry rule as add. Delegate.Remove returns
-                    // null once the last handler is gone, so hk becomes null and
+                    // null once the last handler is gone, so propertyChanged becomes null and
                     // NotifyPropertyChanged then skips the call.
-                    originalHandler = Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.hk, handler4, handler2);
-                } while (originalHandler != handler2);
+                    originalHandler = Interlocked.CompareExchange<PropertyChangedEventHandler>(ref this.propertyChanged, updated, expected);
+                } while (originalHandler != expected);
             }
         }
 
@@ -286,9 +286,9 @@ namespace Renrilin
 
         void NotifyPropertyChanged(string propertyName)
         {
-            // Copying hk to a local first means a concurrent unsubscribe cannot null the field
-            // between the check and the Invoke.
-            var handler = hk;
+            // Copying propertyChanged to a local first means a concurrent unsubscribe cannot null
+            // the field between the check and the Invoke.
+            var handler = propertyChanged;
             if (handler != null)
                 handler.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
@@ -940,7 +940,7 @@ namespace Renrilin
                 }
                 // Devices are matched by the ID part of the service name, so the same device seen
                 // again, for example on another interface, is counted rather than added twice.
-                int index = findServiceinList(args.Service.Name);
+                int index = findServiceInList(args.Service.Name);
                 if (index == -1)
                 {
                     AirplayDevice device = new AirplayDevice(args.Service.Name);
@@ -1022,7 +1022,7 @@ namespace Renrilin
                     Trace.TraceError("Unable to check ignore ID 1039: " + e.Message);
                     return;
                 }
-                int index = findServiceinList(args.Service.Name);
+                int index = findServiceInList(args.Service.Name);
                 if (index != -1)
                 {
                     AirplayDevice device = devices[index];
@@ -1077,13 +1077,13 @@ namespace Renrilin
         /// This returns -1 when there is no match, or when the name cannot be split, for example
         /// when it is null.
         /// </summary>
-        int findServiceinList(string serviceName)
+        int findServiceInList(string serviceName)
         {
             try
             {
                 for (int i = 0; i < devices.Count; i++)
                 {
-                    if (idForFriendlyName(serviceName).Equals(devices[i].UniqueID))
+                    if (idForServiceName(serviceName).Equals(devices[i].UniqueID))
                     {
                         return i;
                     }
@@ -1111,7 +1111,7 @@ namespace Renrilin
             }
         }
 
-        private string idForFriendlyName(String serviceName)
+        private string idForServiceName(String serviceName)
         {
             try
             {
