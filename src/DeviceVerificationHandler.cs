@@ -59,9 +59,9 @@ namespace Renrilin
 
             // Allocate output buffer
             byte[] resultBytes = new byte[gcmBlockCipher.GetOutputSize(bytesToEncrypt.Length)];
-            int outputOfset = gcmBlockCipher.ProcessBytes(bytesToEncrypt, 0, bytesToEncrypt.Length, resultBytes, 0);
+            int outputOffset = gcmBlockCipher.ProcessBytes(bytesToEncrypt, 0, bytesToEncrypt.Length, resultBytes, 0);
 
-            gcmBlockCipher.DoFinal(resultBytes, outputOfset);
+            gcmBlockCipher.DoFinal(resultBytes, outputOffset);
             return resultBytes;
         }
 
@@ -73,27 +73,27 @@ namespace Renrilin
         {
             byte[] key = generateAES_IV("Pair-Verify-AES-Key", seed);
             byte[] IV = generateAES_IV("Pair-Verify-AES-IV", seed);
-            var BlockCipher = new SicBlockCipher(new AesFastEngine());
+            var blockCipher = new SicBlockCipher(new AesFastEngine());
             var keyParams = ParameterUtilities.CreateKeyParameter("AES", key);
             ICipherParameters parameters = new ParametersWithIV(keyParams, IV);
-            BlockCipher .Init( true , parameters)  ;
+            blockCipher.Init(true, parameters);
 
             //Encrypt Text first 64 bytes i.e 4-Blocks
             byte[] encryptedText1 = new byte[16];
-            BlockCipher.ProcessBlock(bytesToEncrypt, 0, encryptedText1, 0);
+            blockCipher.ProcessBlock(bytesToEncrypt, 0, encryptedText1, 0);
             // Each block overwrites encryptedText1, so these four calls only move the CTR
             // keystream past the first 64 bytes of the peer's data; input shorter than 64 bytes
             // throws.
-            BlockCipher.ProcessBlock(bytesToEncrypt, 16, encryptedText1, 0);
-            BlockCipher.ProcessBlock(bytesToEncrypt, 32, encryptedText1, 0);
-            BlockCipher.ProcessBlock(bytesToEncrypt, 48, encryptedText1, 0);
+            blockCipher.ProcessBlock(bytesToEncrypt, 16, encryptedText1, 0);
+            blockCipher.ProcessBlock(bytesToEncrypt, 32, encryptedText1, 0);
+            blockCipher.ProcessBlock(bytesToEncrypt, 48, encryptedText1, 0);
 
             //Encrypt Signature with the keystream following the first 64 bytes
             byte[] encryptedText = new byte[64];
-            BlockCipher.ProcessBlock(signature, 0, encryptedText, 0);
-            BlockCipher.ProcessBlock(signature, 16, encryptedText, 16);
-            BlockCipher.ProcessBlock(signature, 32, encryptedText, 32);
-            BlockCipher.ProcessBlock(signature, 48, encryptedText, 48);
+            blockCipher.ProcessBlock(signature, 0, encryptedText, 0);
+            blockCipher.ProcessBlock(signature, 16, encryptedText, 16);
+            blockCipher.ProcessBlock(signature, 32, encryptedText, 32);
+            blockCipher.ProcessBlock(signature, 48, encryptedText, 48);
 
             return encryptedText;
         }
@@ -210,8 +210,8 @@ namespace Renrilin
 
             // The second message has a zero 4-byte header instead of the leading 0x01 of the
             // first.
-            byte[] expanded = new[] { (byte)0x00, (byte)0x00, (byte)0x00, (byte)0x00 };
-            pairVerifyPK = combine(expanded, encryptedSignature);
+            byte[] header = new[] { (byte)0x00, (byte)0x00, (byte)0x00, (byte)0x00 };
+            pairVerifyPK = combine(header, encryptedSignature);
             pairVerifyResponse = helper.Post("pair-verify", pairVerifyPK, pairVerifyPK.Length, "application/octet-stream");
             if(pairVerifyResponse == null)
             {

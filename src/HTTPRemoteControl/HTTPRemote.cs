@@ -921,13 +921,13 @@ namespace Renrilin.HTTPRemoteControl
                     }
 
                     Dictionary<string, string> deviceCommands = JSONUtils.GetCommandDictionary(System.Uri.UnescapeDataString(request.ContentInStr));
-                    Dictionary<string, string> deviceCommandsCaseInsensitve = deviceCommands == null ? null : new Dictionary<string, string>(deviceCommands, StringComparer.OrdinalIgnoreCase);
+                    Dictionary<string, string> deviceCommandsCaseInsensitive = deviceCommands == null ? null : new Dictionary<string, string>(deviceCommands, StringComparer.OrdinalIgnoreCase);
 
-                    if (deviceCommandsCaseInsensitve == null)
+                    if (deviceCommandsCaseInsensitive == null)
                     {
                         return Util.WebResponse.CreateBadRequestResponse("Command format is invalid or commands are missing.");
                     }
-                    foreach (KeyValuePair<string, string> c in deviceCommandsCaseInsensitve)
+                    foreach (KeyValuePair<string, string> c in deviceCommandsCaseInsensitive)
                     {
                         if (c.Key.ToUpper() == "VOLUME")
                         {
@@ -950,9 +950,9 @@ namespace Renrilin.HTTPRemoteControl
                                     continue;
                                 }
                                 deviceRequested.RemoteControlled = true;
-                                if (deviceCommandsCaseInsensitve.ContainsKey("PASSWORD"))
+                                if (deviceCommandsCaseInsensitive.ContainsKey("PASSWORD"))
                                 {
-                                    deviceRequested.Password = deviceCommandsCaseInsensitve["PASSWORD"];
+                                    deviceRequested.Password = deviceCommandsCaseInsensitive["PASSWORD"];
 
 
                                 }
