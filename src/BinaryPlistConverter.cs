@@ -42,21 +42,21 @@ namespace Renrilin
 		/// </summary>
 		public static byte[] DecodePK(byte[] buf)
 		{
-			NSDictionary reader = (NSDictionary)PropertyListParser.Parse(buf);
-			NSData serverPKData = (NSData)reader.ObjectForKey("pk");
+			NSDictionary dict = (NSDictionary)PropertyListParser.Parse(buf);
+			NSData serverPKData = (NSData)dict.ObjectForKey("pk");
 			return serverPKData.Bytes;
 		}
 
 		public static byte[] DecodeSalt(byte[] buf) {
-			NSDictionary reader = (NSDictionary)PropertyListParser.Parse(buf);
-			NSData serverSaltData = (NSData)reader.ObjectForKey("salt");
+			NSDictionary dict = (NSDictionary)PropertyListParser.Parse(buf);
+			NSData serverSaltData = (NSData)dict.ObjectForKey("salt");
 			return serverSaltData.Bytes;
 		}
 
 		public static byte[] DecodeProof(byte[] buf)
 		{
-			NSDictionary reader = (NSDictionary)PropertyListParser.Parse(buf);
-			NSData serverProofData = (NSData)reader.ObjectForKey("proof");
+			NSDictionary dict = (NSDictionary)PropertyListParser.Parse(buf);
+			NSData serverProofData = (NSData)dict.ObjectForKey("proof");
 			return serverProofData.Bytes;
 		}
 

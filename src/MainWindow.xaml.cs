@@ -42,7 +42,7 @@ public partial class MainWindow : Window {
         private const int WM_XBUTTONDOWN = 0x020B;
         private const int HTCLIENT = 0x1;
         private double timeOfDeactivation = 0;
-        private NotifyIcon ni;
+        private NotifyIcon notifyIcon;
         private OptionsDialog optionsDialog;
         private GettingStartedDialog gettingStartedDialog;
         private bool stopVideoOnExit = false;
@@ -73,10 +73,10 @@ public partial class MainWindow : Window {
             latencyLabel.DataContext = AudioSource.Instance;
             masterConnectDisconnectButton.DataContext = DeviceController.Instance;
             EQDisplay.DataContext = Renrilin.Equalizer.Equalizer.getInstance();
-            ni = new NotifyIcon();
-            ni.Click += ni_Click;
-            ni.Text = "RenriLin";
-            ni.Icon = getIcon();
+            notifyIcon = new NotifyIcon();
+            notifyIcon.Click += notifyIcon_Click;
+            notifyIcon.Text = "RenriLin";
+            notifyIcon.Icon = getIcon();
             Loaded += MainWindow_Loaded;
             Deactivated += MainWindow_Deactivated;
             Microsoft.Win32.SystemEvents.PowerModeChanged += SystemEvents_PowerModeChanged;
@@ -192,7 +192,7 @@ public partial class MainWindow : Window {
             timeOfDeactivation = DateTime.Now.TimeOfDay.TotalMilliseconds;
         }
 
-        private void ni_Click(object sender, EventArgs e) {
+        private void notifyIcon_Click(object sender, EventArgs e) {
             // The tray click that reopens the window first deactivates it, which hides it, so a
             // click within 350 ms of that hide is ignored instead of reopening the window. The
             // second test drops the guard when the clock has wrapped past midnight and the
@@ -251,16 +251,16 @@ public partial class MainWindow : Window {
             
             // these values are doubles carrying the pixels where the window will be placed, vaguely starting somewhere near the tray icon.
             double newWindowTop = 0;
-            double newwindowLeft = 0;
+            double newWindowLeft = 0;
             
             // attempt to put the window just above the icon in the tray
             newWindowTop = wpfPoint.Y - ActualHeight - 20;
             
             // check for the window appearing too close to the right side of the screen and place it over as needed.
             if(wpfPoint.X + ActualWidth / 2 > wpfWorkingAreaRightBottom.X)
-                newwindowLeft = wpfWorkingAreaRightBottom.X - ActualWidth;
+                newWindowLeft = wpfWorkingAreaRightBottom.X - ActualWidth;
             else {
-                newwindowLeft = wpfPoint.X - (ActualWidth / 2);
+                newWindowLeft = wpfPoint.X - (ActualWidth / 2);
             }
             
             // if the new top is offscreen, place the window below the point instead
@@ -272,11 +272,11 @@ public partial class MainWindow : Window {
                     newWindowTop = wpfScreenPosition.Y + 50;        // no room below either, fall back to a fixed offset from the screen's top
             }
             // check for the window appearing on a separate monitor to the left.
-            if(newwindowLeft < wpfScreenPosition.X) {
-                        newwindowLeft = wpfScreenPosition.X + 5;
+            if(newWindowLeft < wpfScreenPosition.X) {
+                        newWindowLeft = wpfScreenPosition.X + 5;
             }
             // apply!
-            Left = newwindowLeft;
+            Left = newWindowLeft;
             Top = newWindowTop;
         }
 
@@ -304,7 +304,7 @@ public partial class MainWindow : Window {
 
             // The tray icon is shown only after loading. Its click handler positions the window
             // and so needs a presentation source.
-            ni.Visible = true;
+            notifyIcon.Visible = true;
             
             if (!Global.GlobalFlags.SilentStart)
             {
@@ -471,11 +471,11 @@ public partial class MainWindow : Window {
                 catch (Exception) { }
             }
             if (gettingStartedDialog != null) { if (gettingStartedDialog.IsVisible) { gettingStartedDialog.Close(); } }
-            if(ni != null) {
+            if(notifyIcon != null) {
                 try {
                     // Disposing the icon removes it from the tray immediately, instead of leaving
                     // a stale icon after exit.
-                    ni.Dispose();
+                    notifyIcon.Dispose();
                 }
                 catch(Exception) { }
             }

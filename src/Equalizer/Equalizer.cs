@@ -20,7 +20,7 @@ namespace Renrilin.Equalizer
 
         private EqualizerEffect eqEffect;
 
-        private Util.RelayCommand EQOnCommand;
+        private Util.RelayCommand eqToggleCommand;
 
         private float clipProtectionFactorFloat;
         public int ClipProtectionFactor
@@ -45,14 +45,14 @@ namespace Renrilin.Equalizer
         {
             get
             {
-                if (EQOnCommand == null)
+                if (eqToggleCommand == null)
                 {
-                    EQOnCommand = new Util.RelayCommand(
+                    eqToggleCommand = new Util.RelayCommand(
                         param => this.EQToggle(),
                         param => this.canToggle()
                         );
                 }
-                return EQOnCommand;
+                return eqToggleCommand;
             }
         }
         void EQToggle()
@@ -213,8 +213,8 @@ namespace Renrilin.Equalizer
 
                     // Divides by 32768 but scales back by 32767, so full-scale -32768 returns as
                     // -32767.
-                    float fLeft = ((float)left) / 32768f;
-                    float fRight = ((float)right) / 32768f;
+                    float fLeft = left / 32768f;
+                    float fRight = right / 32768f;
 
                     // Pass through the equalizer
                     eqEffect.Sample(ref fLeft, ref fRight);
@@ -267,8 +267,7 @@ namespace Renrilin.Equalizer
         /// </summary>
         short ToShort(byte byte1, byte byte2) // convert two bytes to one short (in two's complement)
         {
-            short num = (short)((byte2 << 8) + byte1);
-            return num;
+            return (short)((byte2 << 8) + byte1);
         }
 
         void FromShort(short number, out byte byte1, out byte byte2)

@@ -161,15 +161,14 @@ namespace Renrilin.Utilities
 
         public static int GetDeviceNum(string ID)
         {
-            int deviceID = -1;
-            foreach (WaveOutDevice ded in GetWaveOutDevices())
+            foreach (WaveOutDevice device in GetWaveOutDevices())
             {
-                if (ded.EndpointGuid == ID)
+                if (device.EndpointGuid == ID)
                 {
-                    return ded.WaveOutDeviceId;
+                    return device.WaveOutDeviceId;
                 }
             }
-            return deviceID;
+            return -1;
         }
 
         public static List<WaveOutDevice> GetWaveOutDevices()
