@@ -77,8 +77,7 @@ namespace Renrilin.HTTPRemoteControl
                 }
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
-                string returnValue = serializer.Serialize(data);
-                return returnValue;
+                return serializer.Serialize(data);
 
             }
             catch (Exception ex)
@@ -108,8 +107,7 @@ namespace Renrilin.HTTPRemoteControl
             data.BufferingPercent = device.BufferringPercent;
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string returnValue = serializer.Serialize(data);
-            return returnValue;
+            return serializer.Serialize(data);
 
         }
 
@@ -147,8 +145,7 @@ namespace Renrilin.HTTPRemoteControl
                     data.BufferSize = -1; //do not modify
                 }
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
-                string returnValue = serializer.Serialize(data);
-                return returnValue;
+                return serializer.Serialize(data);
                 
             }
             catch (Exception ex)
@@ -252,8 +249,7 @@ namespace Renrilin.HTTPRemoteControl
 
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
-                string returnValue = serializer.Serialize(result);
-                return returnValue;
+                return serializer.Serialize(result);
 
             }
             catch (Exception ex)
@@ -275,8 +271,7 @@ namespace Renrilin.HTTPRemoteControl
                 }
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
-                string returnValue = serializer.Serialize(AudioSource.Instance.ListOfCaptureDevices);
-                return returnValue;
+                return serializer.Serialize(AudioSource.Instance.ListOfCaptureDevices);
 
             }
             catch (Exception ex)
@@ -297,8 +292,7 @@ namespace Renrilin.HTTPRemoteControl
                 }
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
-                string returnValue = serializer.Serialize(AudioSource.Instance.ListOfRenderDevices);
-                return returnValue;
+                return serializer.Serialize(AudioSource.Instance.ListOfRenderDevices);
 
             }
             catch (Exception ex)
@@ -326,8 +320,7 @@ namespace Renrilin.HTTPRemoteControl
             result.IsBusy = VLCController.Instance.IsBusy;
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string returnValue = serializer.Serialize(result);
-            return returnValue;
+            return serializer.Serialize(result);
         }
 
         class LicenseInfo
@@ -383,8 +376,7 @@ namespace Renrilin.HTTPRemoteControl
                 result.Status = DeviceController.Instance.Status.ToString();
                 result.Volume = DeviceController.Instance.MasterVolume;
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
-                string returnValue = serializer.Serialize(result);
-                return returnValue;
+                return serializer.Serialize(result);
             }
             else
             {
