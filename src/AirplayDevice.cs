@@ -162,7 +162,6 @@ namespace Renrilin
         }
 
         // The connection: an RTSP session, and the audio over RTP.
-        const int FramesPerPacket = 352;
         /// <summary>
         /// The RSA modulus (exponent 65537) with which classic AirPlay receivers unwrap the AES key.
         /// </summary>
@@ -342,7 +341,7 @@ namespace Renrilin
             uint id = randomUInt();
             sessionUrl = "rtsp://" + local + "/" + id;
             string sdp = "v=0\r\no=iTunes " + id + " 0 IN IP4 " + local + "\r\ns=iTunes\r\nc=IN IP4 " + address + "\r\nt=0 0\r\n"
-                + "m=audio 0 RTP/AVP 96\r\na=rtpmap:96 AppleLossless\r\na=fmtp:96 " + FramesPerPacket + " 0 16 40 10 14 2 255 0 0 44100\r\n";
+                + "m=audio 0 RTP/AVP 96\r\na=rtpmap:96 AppleLossless\r\na=fmtp:96 " + AudioSource.FramesPerPacket + " 0 16 40 10 14 2 255 0 0 44100\r\n";
             aesKey = null;
             if (encrypt)
             {
@@ -529,7 +528,7 @@ namespace Renrilin
                 {
                     if (resumed || framesSinceSync >= 44100)
                         sendSync(resumed);
-                    bool partial = frames != FramesPerPacket;
+                    bool partial = frames != AudioSource.FramesPerPacket;
                     byte[] packet = new byte[12 + (23 + (partial ? 32 : 0) + frames * 32 + 3 + 7) / 8];
                     packet[0] = 0x80;
                     packet[1] = 0x60;

@@ -27,7 +27,7 @@ namespace Renrilin
         /// <summary>
         /// Frames in one AirPlay packet; a frame is 4 bytes (16-bit stereo).
         /// </summary>
-        const int FramesPerPacket = 352;
+        public const int FramesPerPacket = 352;
         const int PingInterval = 3000;
 
         private static volatile AudioSource instance;
